@@ -45,6 +45,8 @@ namespace Jalvavik.Api.Logger.Sentry
                 // user-submitted data.
                 o.MaxRequestBodySize = RequestSize.Always;
                 o.IncludeActivityData = true;
+                // ConfigureForApp registers the tracing middleware.
+                o.AutoRegisterTracing = false;
             });
             builder.Services.AddLogging(logging =>
             {
@@ -52,17 +54,17 @@ namespace Jalvavik.Api.Logger.Sentry
         }
 
         /// <summary>
-        /// Levels are shifted one step down, so Information maps to Debug and Error to Warning.
+        /// Each level maps to its own Sentry level; Success maps to Info.
         /// Unlisted values fall back to Debug.
         /// </summary>
         private SentryLevel GetSentryLevel(ApiLogLevel logLevel) => logLevel switch
         {
             ApiLogLevel.Debug => SentryLevel.Debug,
-            ApiLogLevel.Information => SentryLevel.Debug,
-            ApiLogLevel.Warning => SentryLevel.Info,
-            ApiLogLevel.Error => SentryLevel.Warning,
-            ApiLogLevel.Critical => SentryLevel.Error,
-            ApiLogLevel.Fatal => SentryLevel.Error,
+            ApiLogLevel.Information => SentryLevel.Info,
+            ApiLogLevel.Warning => SentryLevel.Warning,
+            ApiLogLevel.Error => SentryLevel.Error,
+            ApiLogLevel.Critical => SentryLevel.Fatal,
+            ApiLogLevel.Fatal => SentryLevel.Fatal,
             ApiLogLevel.Success => SentryLevel.Info,
             _ => SentryLevel.Debug
         };
@@ -91,11 +93,10 @@ namespace Jalvavik.Api.Logger.Sentry
             {
                 { "context", context }
             };
-            // Dictionary.Add throws on a duplicate key, so an attribute named "context" or
-            // repeated keys fail the whole call.
+            // Set by key, so an attribute named "context" or a repeated key overwrites the earlier one.
             if (attributes != null)
                 foreach (var attr in attributes)
-                { extras.Add(attr.key, attr.value); }
+                { extras[attr.key] = attr.value; }
             var e = new SentryEvent
             {
                 Message = message,
